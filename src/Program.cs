@@ -146,9 +146,7 @@ namespace SsmsInstallation
                 RegistryHelper.ImportRegFile(ssmsRegFileSourceDirectory);
 
                 OutputAndLog("\n------------Saving and outputting installation log-------------------");
-                // The printed path is the install folder, but the file is actually written under
-                // the per-user application data path below.
-                OutputAndLog("Log Save Directory: " + ssmsLogSourceDirectory + @"\SsmsLog.txt");
+                OutputAndLog("Log Save Directory: " + GetAppDataQuestPath(productType) + @"\SsmsLog.txt");
                 // Nothing is written if that application data folder does not exist yet.
                 LogHelper.GET.SaveLogToTxtFile(GetAppDataQuestPath(productType),"SsmsLog.txt");
  
@@ -275,7 +273,7 @@ namespace SsmsInstallation
         /// Rewrites the Extensibility/Addin/Assembly element of an .AddIn XML file in place; a
         /// missing element throws a NullReferenceException.
         /// </summary>
-        private static void modifyAddinDllConfig(string destinationDirectory, string change)
+        internal static void modifyAddinDllConfig(string destinationDirectory, string change)
         {
             XmlDocument document = new XmlDocument();
             document.Load(destinationDirectory);
