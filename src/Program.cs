@@ -189,7 +189,7 @@ namespace SsmsInstallation
                 // OpenSubKey can return null for a key without read access, which would throw on
                 // the next line.
                 var subKey = hkeyLocalMachine.OpenSubKey(keyName);
-                if (subKey.Name.Contains("SQL Server"))
+                if (subKey.Name.ToLower().Contains("sql server"))
                 {
                     //Of our installations, the only tss installation will have a subkey of
                     //6.1, 6.2, 6.3 etc.
