@@ -68,10 +68,7 @@ namespace SsmsInstallation.Tests
 
             Run("B", installFolder);
 
-            foreach (string file in AddInFiles)
-                Assert.True(File.Exists(Path.Combine(AddIns, file)), file);
-            foreach (string file in MenuFiles)
-                Assert.True(File.Exists(Path.Combine(Menus, file)), file);
+            AssertSharedFilesInPlace();
             var addIn = new XmlDocument();
             addIn.Load(Path.Combine(AddIns, "Dell.ToadSSMSAddin.AddIn"));
             Assert.Equal(Path.Combine(AddIns, "Dell.ToadSSMSAddin.dll"), addIn["Extensibility"]["Addin"]["Assembly"].InnerText.Replace('\\', '/'));
@@ -103,8 +100,7 @@ namespace SsmsInstallation.Tests
             string output = Run("TUninstall", installFolder);
 
             Assert.Contains("Shared SSMS files will remain.", output);
-            Assert.All(AddInFiles, file => Assert.True(File.Exists(Path.Combine(AddIns, file)), file));
-            Assert.All(MenuFiles, file => Assert.True(File.Exists(Path.Combine(Menus, file)), file));
+            AssertSharedFilesInPlace();
         }
 
         [Fact]
@@ -112,7 +108,7 @@ namespace SsmsInstallation.Tests
         {
             Run("FUninstall", installFolder);
 
-            Assert.All(AddInFiles, file => Assert.True(File.Exists(Path.Combine(AddIns, file)), file));
+            AssertSharedFilesInPlace();
         }
 
         [Fact]
@@ -136,6 +132,12 @@ namespace SsmsInstallation.Tests
 
             Assert.Contains("Exception Caught!", output);
             Assert.Empty(Directory.GetFiles(Config, "*", SearchOption.AllDirectories));
+        }
+
+        static void AssertSharedFilesInPlace()
+        {
+            Assert.All(AddInFiles, file => Assert.True(File.Exists(Path.Combine(AddIns, file)), file));
+            Assert.All(MenuFiles, file => Assert.True(File.Exists(Path.Combine(Menus, file)), file));
         }
 
         static void RecordInstalls(params string[] versionKeys)
