@@ -114,9 +114,9 @@ namespace SsmsInstallation
 
                             try
                             {
-                                // DeleteSubKey fails if the key has its own subkeys; a missing key
-                                // throws ArgumentException, which is only logged.
-                                hkeyLocalMachine.DeleteSubKey(stringToBuild[1]);
+                                // The key goes with its own subkeys; a missing key throws
+                                // ArgumentException, which is only logged.
+                                hkeyLocalMachine.DeleteSubKeyTree(stringToBuild[1]);
                                 Program.OutputAndLog("Deleted Registry Key: " + line);
                             }
                             catch(ArgumentException ex)

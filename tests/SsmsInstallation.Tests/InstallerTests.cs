@@ -78,9 +78,12 @@ namespace SsmsInstallation.Tests
         }
 
         [Fact]
-        public void UninstallWithOneRecordedInstallRemovesFilesMenusAndKeys()
+        public void UninstallWithOneRecordedInstallRemovesFilesMenusAndKeysWithTheirChildren()
         {
             RecordInstalls(@"Sample SQL Server\6.1");
+            // A child key after its parent, as an export lists them.
+            File.AppendAllText(Path.Combine(installFolder, "SSMSInstallation", "RegisterAddIn35.reg"),
+                "\r\n[HKEY_LOCAL_MACHINE\\" + ImportedKey + "\\Child]\r\n\"Name\"=\"Value\"\r\n");
             Run("B", installFolder);
 
             Run("TUninstall", installFolder);
