@@ -188,7 +188,7 @@ namespace SsmsInstallation
             {
                 // OpenSubKey can return null for a key without read access, which would throw on
                 // the next line.
-                var subKey = hkeyLocalMachine.OpenSubKey(keyName);
+                using (var subKey = hkeyLocalMachine.OpenSubKey(keyName))
                 if (subKey.Name.ToLower().Contains("sql server"))
                 {
                     //Of our installations, the only tss installation will have a subkey of
@@ -211,6 +211,7 @@ namespace SsmsInstallation
 
                 }
             }
+            hkeyLocalMachine.Close();
 
             if(tssInstallationCount >= 2)
             {

@@ -29,6 +29,7 @@ namespace SsmsInstallation
             // child process.
             regAsmOutput = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
+            process.Dispose();
             Program.OutputAndLog(regAsmOutput);
         }
 
@@ -46,6 +47,7 @@ namespace SsmsInstallation
                 regEditImportOutput = "No issues detected with importing reg file.";
             }
             process.WaitForExit();
+            process.Dispose();
             Program.OutputAndLog(regEditImportOutput);
         }
 
@@ -61,6 +63,7 @@ namespace SsmsInstallation
             string regAsmOutput;
             regAsmOutput = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
+            process.Dispose();
             Program.OutputAndLog(regAsmOutput);
         }
 
@@ -107,7 +110,7 @@ namespace SsmsInstallation
                         }
                         stringToBuild[1] = lineSplitAtBrackets.Last();
 
-                        RegistryKey hkeyLocalMachine = Registry.LocalMachine.OpenSubKey(stringToBuild[0], true);
+                        using (RegistryKey hkeyLocalMachine = Registry.LocalMachine.OpenSubKey(stringToBuild[0], true))
                         
                         //Will be a subkey and delete all of the keys in the [ with \ on the end.
                         if (hkeyLocalMachine != null) {
