@@ -45,10 +45,10 @@ namespace SsmsInstallation
                 bool executingUninstallation = false;
                 // An empty productType throws IndexOutOfRangeException here, which reaches the
                 // outer catch; with an empty sourceDirectory no failure log is saved.
-                bool currentlyDedicated = productType.ToLower()[0] == 'f';
+                bool freewareProduct = productType.ToLower()[0] == 'f';
                 // A product type starting with 'f' is never treated as an uninstall, even if it
                 // contains "uninstall".
-                if (false == currentlyDedicated)
+                if (false == freewareProduct)
                 {
                     // Any product type containing "uninstall" (any case) selects the removal path,
                     // e.g. "TUninstall".
@@ -63,10 +63,10 @@ namespace SsmsInstallation
 
 
                 //Put the SSMSInstallation Directory.
-                string ssmsLogSourceDirectory = sourceDirectory + @"\SSMSInstallation";
+                string ssmsSourceDirectory = sourceDirectory + @"\SSMSInstallation";
                 // The same .reg file is imported on install and read again on uninstall to find
                 // the keys to delete, so it has to stay in the install folder.
-                string ssmsRegFileSourceDirectory = ssmsLogSourceDirectory + @"\RegisterAddIn35.reg";
+                string ssmsRegFileSourceDirectory = ssmsSourceDirectory + @"\RegisterAddIn35.reg";
 
                 //if ssms is being uninstalled.. Custom Action uninstalling not executing..
                 if (executingUninstallation)
@@ -79,7 +79,7 @@ namespace SsmsInstallation
                         OutputAndLog("\n------------Removing Import Data-------------------");
                         // Registry keys are removed before the assembly is unregistered and its
                         // files deleted, because RegAsm /u needs the dll still on disk.
-                        RegistryHelper.RemoveImportData(ssmsLogSourceDirectory + @"\RegisterAddIn35.reg");
+                        RegistryHelper.RemoveImportData(ssmsSourceDirectory + @"\RegisterAddIn35.reg");
 
                         OutputAndLog("\n------------Unregistering DLL File-------------------");
                         RegistryHelper.UnregisterDllFile(ssmsDestinationDirectory + @"\Dell.ToadSSMSAddin35.dll");
@@ -104,8 +104,8 @@ namespace SsmsInstallation
                 OutputAndLog("\n------------Copying Files-------------------");
                 // Files are copied before any registration, because RegAsm and the custom action
                 // both point at the copied files in the shared folder.
-                CopyFilesToDestination(ssmsLogSourceDirectory, ssmsDestinationDirectory);
-                CopyMenusFilesToDestination(ssmsLogSourceDirectory, ssmsDestinationMenusDirectory);
+                CopyFilesToDestination(ssmsSourceDirectory, ssmsDestinationDirectory);
+                CopyMenusFilesToDestination(ssmsSourceDirectory, ssmsDestinationMenusDirectory);
 
 
                 //ToadSSMSAddin35 needs to be uninstalled and installed by the custom action.
@@ -118,7 +118,7 @@ namespace SsmsInstallation
                 // does not linger; registration only runs after it succeeds.
                 if (UnregisterCustomAction(Ssms35CustomActionDestination))
                 {
-                    string Ssms35CustomActionSource = ssmsLogSourceDirectory + @"\Dell.ToadSSMSAddin.AddIn";
+                    string Ssms35CustomActionSource = ssmsSourceDirectory + @"\Dell.ToadSSMSAddin.AddIn";
                     // Registration takes the .AddIn file from the install folder and points it at
                     // the dll already copied to the shared folder.
                     bool successfulRegistration = RegisterCustomAction(Ssms35CustomActionSource, ssms35DllDestination);
