@@ -79,7 +79,7 @@ namespace SsmsInstallation
                         OutputAndLog("\n------------Removing Import Data-------------------");
                         // Registry keys are removed before the assembly is unregistered and its
                         // files deleted, because RegAsm /u needs the dll still on disk.
-                        RegistryHelper.RemoveImportData(ssmsSourceDirectory + @"\RegisterAddIn35.reg");
+                        RegistryHelper.RemoveImportData(ssmsRegFileSourceDirectory);
 
                         OutputAndLog("\n------------Unregistering DLL File-------------------");
                         RegistryHelper.UnregisterDllFile(ssmsDestinationDirectory + @"\Dell.ToadSSMSAddin35.dll");
