@@ -36,9 +36,9 @@ namespace SsmsInstallation
         public static void ImportRegFile(string regFileDirectory)
         {
             // /s imports silently, so regedit shows no prompt; empty output is taken as success.
-            string regAsmCommandLineParameters = @"/s """ + regFileDirectory + @"""";
-            Program.OutputAndLog("The Command Line Parameters for Regedit is: \n" + regAsmCommandLineParameters);
-            var process = SetUpProcess("regedit.exe", regAsmCommandLineParameters);
+            string regEditCommandLineParameters = @"/s """ + regFileDirectory + @"""";
+            Program.OutputAndLog("The Command Line Parameters for Regedit is: \n" + regEditCommandLineParameters);
+            var process = SetUpProcess("regedit.exe", regEditCommandLineParameters);
 
             process.Start();
             string regEditImportOutput = process.StandardOutput.ReadToEnd();
@@ -134,7 +134,7 @@ namespace SsmsInstallation
         }
         #endregion
 
-        #region MyRegion
+        #region Registry Key and Tool Paths
         public static RegistryKey GetHkeyLocalMachineKey(string key)
         {
             return Registry.LocalMachine.OpenSubKey(key);
