@@ -124,8 +124,7 @@ namespace SsmsInstallation
                             }
                             catch(ArgumentException ex)
                             {
-                                string mes = "The registry key at the end does not exist: " + line + ".\nException Message:" + ex.Message; 
-                                Program.OutputAndLog(mes);
+                                Program.OutputAndLog("The registry key at the end does not exist: " + line + ".\nException Message:" + ex.Message);
                             }
                         }
                     }
@@ -143,8 +142,7 @@ namespace SsmsInstallation
         static string GetRegEditDirectory()
         {
             string systemDirectory = Environment.SystemDirectory;
-            string slashAppend1 = @"..\";
-            string regeditDirectory = systemDirectory + slashAppend1 + "regedit.exe";
+            string regeditDirectory = systemDirectory + @"..\regedit.exe";
             return regeditDirectory;
         }
 
