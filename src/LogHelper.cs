@@ -38,11 +38,11 @@ namespace SsmsInstallation
         /// <summary>
         /// Writes the whole in-memory log; a missing or empty folder silently skips saving.
         /// </summary>
-        public void SaveLogToTxtFile(string directoryToSave, string nameFileType)
+        public void SaveLogToTxtFile(string directoryToSave, string fileName)
         {
             if(directoryToSave != ""&& Directory.Exists(directoryToSave))
             {
-                var logPath = directoryToSave + @"\" + nameFileType;
+                var logPath = directoryToSave + @"\" + fileName;
                 File.WriteAllLines(logPath, this.messageLog.ToArray());
             }
 

@@ -274,14 +274,14 @@ namespace SsmsInstallation
         /// Rewrites the Extensibility/Addin/Assembly element of an .AddIn XML file in place; a
         /// missing element throws a NullReferenceException.
         /// </summary>
-        internal static void modifyAddinDllConfig(string destinationDirectory, string change)
+        internal static void modifyAddinDllConfig(string destinationDirectory, string assemblyPath)
         {
             XmlDocument document = new XmlDocument();
             document.Load(destinationDirectory);
 
             XmlElement addinAssemblyElement;
             addinAssemblyElement = document["Extensibility"]["Addin"]["Assembly"];
-            addinAssemblyElement.InnerText = change;
+            addinAssemblyElement.InnerText = assemblyPath;
            
             document.Save(destinationDirectory);
         }
