@@ -320,14 +320,14 @@ namespace SsmsInstallation
         {
             
             string allUsersApplicationDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            string directoryToSsmsAddIns = allUsersApplicationDataFolder + @"\Application Data\Microsoft\MSEnvShared\AddIns\Menus";
+            string directoryToSsmsMenus = allUsersApplicationDataFolder + @"\Application Data\Microsoft\MSEnvShared\AddIns\Menus";
 
-            if (!Directory.Exists(directoryToSsmsAddIns))
+            if (!Directory.Exists(directoryToSsmsMenus))
             {
-                Directory.CreateDirectory(directoryToSsmsAddIns);
+                Directory.CreateDirectory(directoryToSsmsMenus);
             }
 
-            return directoryToSsmsAddIns;
+            return directoryToSsmsMenus;
         }
 
         private static void RemoveFileAndOutputDeletion(string fileDirectory)

@@ -84,9 +84,9 @@ namespace SsmsInstallation
         /// Reads each "[HKEY_LOCAL_MACHINE\...]" header in the .reg file and deletes its last key
         /// from the parent.
         /// </summary>
-        public static void RemoveImportData(string registryDirectoryBase)
+        public static void RemoveImportData(string regFileDirectory)
         {
-            using (TextReader file = new StreamReader(registryDirectoryBase))
+            using (TextReader file = new StreamReader(regFileDirectory))
             {
                 string line;
                 while ((line = file.ReadLine()) != null) //[HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\.NETFramework\v4.0.30319\AssemblyFoldersEx\Dell.Toad.Local.SQL.Server\]
